@@ -296,6 +296,7 @@ namespace Typhoon.Client.Network
                 {
                     Log("[ERROR] 连接地址{0}", addr);
                     Log("[ERROR] Message:{0}", e.Message);
+                    ServiceState = ENetServiceState.Stop;
                     return false;
                 }
                 foreach (IPAddress address in hostEntry.AddressList)

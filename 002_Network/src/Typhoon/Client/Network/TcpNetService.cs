@@ -206,8 +206,10 @@ namespace Typhoon.Client.Network
 
                     Log("[INFO]: ConnectAsync IP:{0} Port:{1} AddressFamily:{2}", mIPEndPoint.Address, mIPEndPoint.Port, mIPEndPoint.AddressFamily);
                     socketAsyncEventArgs.RemoteEndPoint = mIPEndPoint;
-                    // Completion is reported through AsyncConnected on an I/O thread.
-                    mSocket.ConnectAsync(socketAsyncEventArgs);
+                    // Completion is reported through AsyncConnected on an I/O thread, or here when
+                    // the connect completes at once.
+                    if (!mSocket.ConnectAsync(socketAsyncEventArgs))
+                        AsyncConnected(mSocket, socketAsyncEventArgs);
                 }
                 catch(SocketException e)
                 {
