@@ -96,7 +96,7 @@ namespace Typhoon.Client.Base
                 m_nSendLogPeriod = value;
                 if (m_timer != null)
                 {
-                    m_timer.Change(-1, m_nSendLogPeriod);
+                    m_timer.Change(m_nSendLogPeriod, m_nSendLogPeriod);
                 }
             }
         }
@@ -358,6 +358,11 @@ namespace Typhoon.Client.Base
             if (string.IsNullOrEmpty(m_webPath) || m_bSendingWeb)
                 return;
             m_bSendingWeb = true;
+            // Runs DoWebLog to its end: each WWW has posted when it is made.
+            IEnumerator sending = DoWebLog();
+            while (sending.MoveNext())
+            {
+            }
         }
 
         public static void SendWebMsg(string fileName, string msg)
