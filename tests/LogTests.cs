@@ -71,9 +71,9 @@ public class LogTests : IClassFixture<LogFixture>
         }
     }
 
-    private string[] LogFile(string system)
+    private string LogFile(string system)
     {
-        return File.ReadAllLines(Path.Combine(m_fixture.Dir, "PkmonLog", DateTime.Now.ToString("yyyy-MM-dd"), system + ".log"));
+        return Path.Combine(m_fixture.Dir, "PkmonLog", DateTime.Now.ToString("yyyy-MM-dd"), system + ".log");
     }
 
     // The body of a signed post: sign is the MD5 of game_id, log and mac, then the key.
@@ -100,13 +100,13 @@ public class LogTests : IClassFixture<LogFixture>
         Log.OutputLog();
         Application.logMessageReceived -= engine;
 
-        string[] net = LogFile("Net");
+        string[] net = File.ReadAllLines(LogFile("Net"));
         Assert.Equal(2, net.Length);
         string device = " Device:" + SystemInfo.deviceName + ", ";
         Assert.Matches(@"^\[INFO\] \d{4}-\d\d-\d\d \d\d:\d\d:\d\d\([\d.]+\)" + device + "net 1$", net[0]);
         Assert.EndsWith(device + "net 2", net[1]);
-        Assert.Equal(new[] { "[WARN]" }, Array.ConvertAll(LogFile("UI"), line => line.Substring(0, 6)));
-        Assert.False(File.Exists(Path.Combine(m_fixture.Dir, "PkmonLog", DateTime.Now.ToString("yyyy-MM-dd"), "Other.log")));
+        Assert.Equal(new[] { "[WARN]" }, Array.ConvertAll(File.ReadAllLines(LogFile("UI")), line => line.Substring(0, 6)));
+        Assert.False(File.Exists(LogFile("Other")));
         // Listed subsystems print through the engine's Debug; an ERROR prints whatever its subsystem.
         Assert.Equal(4, console.Count);
         Assert.Equal("Log " + net[0], console[0]);
@@ -139,7 +139,7 @@ public class LogTests : IClassFixture<LogFixture>
         Assert.True(Posted(Signed(m_mac, "signed one")));
         Assert.True(Posted(Signed("file.txt", "signed two")));
         Log.OutputLog();
-        string[] lines = LogFile("Default");
+        string[] lines = File.ReadAllLines(LogFile("Default"));
         Assert.Contains(lines, line => line.StartsWith("[INFO] ") && line.EndsWith(", signed one"));
         Assert.Contains(lines, line => line.StartsWith("[INFO] ") && line.EndsWith(", signed two"));
     }
@@ -164,12 +164,13 @@ public class LogTests : IClassFixture<LogFixture>
 
             // A new period set while the timer runs takes effect.
             Log.uSendLogDueTime = 100;
+            Predicate<string> cachePost = Signed(m_mac, "\n" + string.Join("\n", lines));
             DateTime end = DateTime.Now.AddSeconds(5);
-            while (!Posted(Signed(m_mac, "\n" + string.Join("\n", lines))) && DateTime.Now < end)
+            while (!Posted(cachePost) && DateTime.Now < end)
             {
                 Thread.Sleep(20);
             }
-            Assert.True(Posted(Signed(m_mac, "\n" + string.Join("\n", lines))));
+            Assert.True(Posted(cachePost));
             Assert.False(File.Exists(cache));
         }
         finally
