@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -7,6 +8,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web;
 using Typhoon.Client.Base;
 using UnityEngine;
 using Xunit;
@@ -76,12 +78,18 @@ public class LogTests : IClassFixture<LogFixture>
         return Path.Combine(m_fixture.Dir, "PkmonLog", DateTime.Now.ToString("yyyy-MM-dd"), system + ".log");
     }
 
-    // The body of a signed post: sign is the MD5 of game_id, log and mac, then the key.
+    // A signed post as the receiver reads its form: sign is the MD5 of game_id, log and mac, then
+    // the key.
     private static Predicate<string> Signed(string mac, string log)
     {
         string signed = "game_id=YOUR_GAME_ID&log=" + log + "&mac=" + mac + "YOUR_WEB_KEY";
         string sign = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(signed))).ToLowerInvariant();
-        return post => post == "mac=" + mac + "&log=" + log + "&game_id=YOUR_GAME_ID&sign=" + sign;
+        return post =>
+        {
+            NameValueCollection form = HttpUtility.ParseQueryString(post);
+            return string.Join(",", form.AllKeys) == "mac,log,game_id,sign" && form["mac"] == mac && form["log"] == log
+                && form["game_id"] == "YOUR_GAME_ID" && form["sign"] == sign;
+        };
     }
 
     [Fact]
@@ -136,8 +144,10 @@ public class LogTests : IClassFixture<LogFixture>
     {
         Log.SendWebMsg("signed one");
         Log.SendWebMsg("file.txt", "signed two");
+        Log.SendWebMsg("GET /shop?id=3&page=2");
         Assert.True(Posted(Signed(m_mac, "signed one")));
         Assert.True(Posted(Signed("file.txt", "signed two")));
+        Assert.True(Posted(Signed(m_mac, "GET /shop?id=3&page=2")));
         Log.OutputLog();
         string[] lines = File.ReadAllLines(LogFile("Default"));
         Assert.Contains(lines, line => line.StartsWith("[INFO] ") && line.EndsWith(", signed one"));
@@ -162,12 +172,15 @@ public class LogTests : IClassFixture<LogFixture>
             Assert.Equal("auto one", lines[0]);
             Assert.DoesNotContain(lines, line => line.Contains("secret"));
 
-            // A new period set while the timer runs takes effect.
+            // A new period set while the timer runs takes effect; the send waits for the frame loop.
             Log.uSendLogDueTime = 100;
+            Thread.Sleep(500);
+            Assert.True(File.Exists(cache));
             Predicate<string> cachePost = Signed(m_mac, "\n" + string.Join("\n", lines));
             DateTime end = DateTime.Now.AddSeconds(5);
             while (!Posted(cachePost) && DateTime.Now < end)
             {
+                Loom.Update();
                 Thread.Sleep(20);
             }
             Assert.True(Posted(cachePost));

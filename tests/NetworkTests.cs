@@ -13,8 +13,17 @@ using Xunit;
 
 public class NetworkTests : IDisposable
 {
+    // The game's own peer, which reconnects through the protected ReConnect.
+    private class Peer : TcpPeer
+    {
+        public bool Reconnect()
+        {
+            return ReConnect();
+        }
+    }
+
     private TcpListener m_listener = new TcpListener(IPAddress.Loopback, 0);
-    private TcpPeer m_peer = new TcpPeer();
+    private Peer m_peer = new Peer();
     private List<NetPacket> m_packets = new List<NetPacket>();
     private List<string> m_logs = new List<string>();
     private Socket m_server;
@@ -63,6 +72,11 @@ public class NetworkTests : IDisposable
     private void Accept()
     {
         Assert.Equal(SocketError.Success, Connect("127.0.0.1", Port).SocketError);
+        AcceptSocket();
+    }
+
+    private void AcceptSocket()
+    {
         m_server = m_listener.AcceptSocket();
         m_server.ReceiveTimeout = 5000;
     }
@@ -123,6 +137,15 @@ public class NetworkTests : IDisposable
         Pump(() => m_packets.Count == 3);
         Assert.Equal(202, m_packets[2].Head.Command);
         Assert.Equal(new byte[] { 5, 6, 7, 8 }, m_packets[2].Message);
+
+        // A reconnect opens a new connection to the same server.
+        Assert.True(m_peer.Reconnect());
+        m_server.Close();
+        AcceptSocket();
+        Assert.Equal(Packet(101, 9), SendAndRead(101, new byte[] { 9 }));
+        m_server.Send(Packet(203, 1));
+        Pump(() => m_packets.Count == 4);
+        Assert.Equal(203, m_packets[3].Head.Command);
     }
 
     [Fact]
@@ -172,14 +195,24 @@ public class NetworkTests : IDisposable
     [Fact]
     public void ErrorsAreReported()
     {
-        bool interrupted = false;
-        m_peer.OnInterrupt += () => interrupted = true;
+        int interrupts = 0;
+        NetService.InterruptCallBack interrupted = () => interrupts++;
+        m_peer.OnInterrupt += interrupted;
         Accept();
         Assert.False(m_peer.SendPacket(100, new byte[1025]));
+
+        // A send on a connection the server has reset fails.
+        m_server.LingerState = new LingerOption(true, 0);
+        m_server.Close();
+        Thread.Sleep(100);
+        Assert.False(m_peer.SendPacket(100, new byte[1]));
+        Assert.Equal(1, interrupts);
+
+        m_peer.OnInterrupt += interrupted;
         m_peer.StopService();
         Assert.False(m_peer.IsRunning());
         m_peer.SendPacket(100, new byte[1]);
-        Assert.True(interrupted);
+        Assert.Equal(2, interrupts);
 
         // An unresolvable host is logged and leaves the service ready to start again.
         Assert.False(m_peer.StartService("no.such.host.invalid", Port));

@@ -69,9 +69,9 @@ namespace Typhoon.Client.Base
                     if (m_timer == null)
                     {
                         // The first send comes one period after enabling, then one every period
-                        // after that. The callback runs on a thread-pool thread, not the Unity
-                        // main thread.
-                        m_timer = new Timer((state) => { SendLogMsg(Application.persistentDataPath + "/sendLogCache"); }, null, m_nSendLogPeriod, m_nSendLogPeriod);
+                        // after that. The callback runs on a thread-pool thread, so the send is
+                        // queued to the Unity main thread.
+                        m_timer = new Timer((state) => { Loom.QueueOnMainThread(() => SendLogMsg(Application.persistentDataPath + "/sendLogCache")); }, null, m_nSendLogPeriod, m_nSendLogPeriod);
                     }
                 }
                 else
@@ -151,7 +151,7 @@ namespace Typhoon.Client.Base
             }
             catch (Exception)
             {
-                content_format = format + args;
+                content_format = args == null ? format : format + " " + string.Join(" ", args);
             }
             
             LogData data = new LogData(content_format, level, logSystem, time_format);
@@ -347,7 +347,7 @@ namespace Typhoon.Client.Base
             string md5 = GetMD5(string.Format("game_id={0}&log={1}&mac={2}{3}", game_id, log, mac, web_key));
             // The body lists the fields in a different order from the signed string. The receiver
             // has to rebuild the signed order itself.
-            string data = string.Format("mac={0}&log={1}&game_id={2}&sign={3}", mac, log, game_id, md5);
+            string data = string.Format("mac={0}&log={1}&game_id={2}&sign={3}", System.Net.WebUtility.UrlEncode(mac), System.Net.WebUtility.UrlEncode(log), game_id, md5);
             // Constructing the WWW object starts the POST. The object is not kept, so the response
             // is never read.
             WWW w = new WWW(m_webPath, Encoding.UTF8.GetBytes(data));

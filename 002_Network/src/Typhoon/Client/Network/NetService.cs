@@ -35,7 +35,7 @@ namespace Typhoon.Client.Network
         /// <summary>
         /// 连接类
         /// </summary>
-        protected Socket mSocket { private set; get; }
+        protected Socket mSocket { set; get; }
 
         /// <summary>
         /// Socket类型
@@ -327,6 +327,7 @@ namespace Typhoon.Client.Network
         {
             ServiceState = ENetServiceState.Stop;
             m_NetDataOffset = 0;
+            m_SplitPacket = null;
             if (mSocket != null)
             {
                 mSocket.Close();

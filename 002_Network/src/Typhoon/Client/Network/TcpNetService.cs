@@ -178,12 +178,11 @@ namespace Typhoon.Client.Network
 
                 Log("[ERROR]: Socket error when calling Send() with exception.");
                 Log(e.ToString());
+                return false;
             }
 
             ms.Close();
 
-            // Returns true even when the send failed. Callers learn of the failure through
-            // OnInterrupt instead.
             return true;
         }
 
@@ -245,7 +244,10 @@ namespace Typhoon.Client.Network
             mSocket.Shutdown(SocketShutdown.Both);
             mSocket.Disconnect(true);
             mSocket.Close();
-            // Calls Connect on the socket that was just closed.
+            // Connects a new socket; the old connection's unread bytes are dropped.
+            mSocket = new Socket(mIPEndPoint.AddressFamily, mSocketType, mProtocolType);
+            m_NetDataOffset = 0;
+            m_SplitPacket = null;
             mSocket.Connect(mIPEndPoint);
 
             return true;
