@@ -107,12 +107,12 @@ namespace Typhoon.Client.Network
 
         private bool mergeSplitPackets(byte[] buffer, int offset, PacketHead head)
         {
-            if (head.Command == 1)
+            if (head.Command == (ushort)ENetPredefinedCmd.Assemble)
             {
                 if (m_SplitPacket == null)
                 {
-                    PacketHead splitHead = head.Length >= 4 ? new PacketHead(System.BitConverter.ToUInt32(m_NetDataBuffer, offset + 4)) : null;
-                    if (splitHead == null || splitHead.Length < 0 || head.Length - 4 > splitHead.Length)
+                    PacketHead splitHead = head.Length >= PacketHead.PACKETHEAD_SIZE ? new PacketHead(System.BitConverter.ToUInt32(m_NetDataBuffer, offset + PacketHead.PACKETHEAD_SIZE)) : null;
+                    if (splitHead == null || splitHead.Length < 0 || head.Length - PacketHead.PACKETHEAD_SIZE > splitHead.Length)
                     {
                         Log("[ERROR] mergeSplitPackets error, invalid split head, comming size:{0}", head.Length);
                         m_SplitRecvSize = 0;
@@ -121,14 +121,14 @@ namespace Typhoon.Client.Network
                     m_SplitPacket = new NetPacket();
                     m_SplitPacket.Head = splitHead;
                     m_SplitPacket.Message = new byte[m_SplitPacket.Head.Length];
-                    m_SplitRecvSize = head.Length - 4;
+                    m_SplitRecvSize = head.Length - PacketHead.PACKETHEAD_SIZE;
                     Array.Copy(m_NetDataBuffer, offset + 8, m_SplitPacket.Message, 0, m_SplitRecvSize);
                 }
                 else
                 {
                     if (m_SplitPacket.Head.Length > m_SplitRecvSize + head.Length)
                     {
-                        Array.Copy(m_NetDataBuffer, offset + 4, m_SplitPacket.Message, m_SplitRecvSize, head.Length);
+                        Array.Copy(m_NetDataBuffer, offset + PacketHead.PACKETHEAD_SIZE, m_SplitPacket.Message, m_SplitRecvSize, head.Length);
                         m_SplitRecvSize += head.Length;
                     }
                     else
@@ -140,7 +140,7 @@ namespace Typhoon.Client.Network
                 }
                 return false;
             }
-            if (head.Command == 2)
+            if (head.Command == (ushort)ENetPredefinedCmd.AssembleEnd)
             {
                 if (m_SplitPacket == null)
                 {
@@ -148,7 +148,7 @@ namespace Typhoon.Client.Network
                 }
                 else if (m_SplitPacket.Head.Length == m_SplitRecvSize + head.Length)
                 {
-                    Array.Copy(m_NetDataBuffer, offset + 4, m_SplitPacket.Message, m_SplitRecvSize, head.Length);
+                    Array.Copy(m_NetDataBuffer, offset + PacketHead.PACKETHEAD_SIZE, m_SplitPacket.Message, m_SplitRecvSize, head.Length);
                     m_SplitRecvSize += head.Length;
                     return true;
                 }
@@ -220,7 +220,7 @@ namespace Typhoon.Client.Network
                 {
                     break;
                 }
-                if (head.Command == 1 || head.Command == 2)
+                if (head.Command == (ushort)ENetPredefinedCmd.Assemble || head.Command == (ushort)ENetPredefinedCmd.AssembleEnd)
                 {
                     if (mergeSplitPackets(m_NetDataBuffer, readOffset, head))
                     {

@@ -151,7 +151,7 @@ namespace Typhoon.Client.Network
 
             MemoryStream ms = new MemoryStream();
             // The head always contributes exactly 4 bytes. A shorter Head.Bytes array throws.
-            ms.Write(packet.Head.Bytes, 0, 4);
+            ms.Write(packet.Head.Bytes, 0, PacketHead.PACKETHEAD_SIZE);
             ms.Write(packet.Message, 0, packet.Message.Length);
 
             ms.Seek(0, SeekOrigin.Begin);
