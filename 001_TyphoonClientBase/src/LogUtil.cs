@@ -141,7 +141,6 @@ namespace Typhoon.Client.Base
             if (m_outputLevel > level)
                 return;
 
-            DateTime now = DateTime.Now;
             // Local wall-clock time, followed by the seconds since startup in parentheses.
             string time_format = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "(" + Time.time + ")";
             string content_format = string.Empty;
@@ -241,9 +240,6 @@ namespace Typhoon.Client.Base
                 string system = m_outputSystem[i];
                 if (m_logs.ContainsKey(system))
                 {
-                    DateTime now = DateTime.Now;
-
-
                     string day_format = System.DateTime.Now.ToString("yyyy-MM-dd");
                     // Each local calendar day gets its own yyyy-MM-dd folder, with one appended
                     // file per subsystem inside it.
@@ -319,8 +315,7 @@ namespace Typhoon.Client.Base
                 return;
             }
 
-            string file = Application.persistentDataPath + "/sendLogCache";
-            FileStream fileStream = new FileStream(file, FileMode.Open, FileAccess.Read);
+            FileStream fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
             StreamReader reader = new StreamReader(fileStream, Encoding.Default);
             string info_sending = "";
             while (reader.Peek() != -1)
@@ -337,10 +332,8 @@ namespace Typhoon.Client.Base
             SendLogMsg(SystemInfo.deviceUniqueIdentifier, info_sending);
         }
 
-        static void SendLogMsg(string mac, string info)
+        static void SendLogMsg(string mac, string log)
         {
-            string log = info;
-
             // The sign is the MD5 of the fields in the fixed order game_id, log, mac, with the key
             // appended directly and no separator. For example, game_id=7, log=x, mac=m and key k
             // hash the string "game_id=7&log=x&mac=mk".

@@ -18,7 +18,7 @@ class CEncryptCode
             ch = fst1;
             for (Int32 i = 0; i < 256; i++)
             {
-                m_bufEncrypt1[i] = (byte)ch;
+                m_bufEncrypt1[i] = ch;
                 j = (a1 * ch) % 256;
                 ch = Convert.ToByte((c1 + j * ch + b1 * ch) % 256);
             }
@@ -26,7 +26,7 @@ class CEncryptCode
             ch = fst2;
             for (Int32 i = 0; i < 256; i++)
             {
-                m_bufEncrypt2[i] = (byte)ch;
+                m_bufEncrypt2[i] = ch;
                 k = (a2 * ch);
                 ch = Convert.ToByte((((b2 + k) * ch) + c2) & 255);
             }

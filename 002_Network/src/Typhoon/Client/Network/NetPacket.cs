@@ -111,7 +111,7 @@ namespace Typhoon.Client.Network
             }
         }
 
-        public ushort Command { get { return (ushort)((ushort)head & 0xFFFF); } }
+        public ushort Command { get { return (ushort)(head & 0xFFFF); } }
 
         internal bool Flag { get { return head >> 31 == 1; } }
 

@@ -201,7 +201,7 @@ namespace Typhoon.Client.Network
                 try
                 {
                     SocketAsyncEventArgs socketAsyncEventArgs = new SocketAsyncEventArgs();
-                    socketAsyncEventArgs.Completed += new EventHandler<SocketAsyncEventArgs>(this.AsyncConnected);
+                    socketAsyncEventArgs.Completed += AsyncConnected;
 
                     Log("[INFO]: ConnectAsync IP:{0} Port:{1} AddressFamily:{2}", mIPEndPoint.Address, mIPEndPoint.Port, mIPEndPoint.AddressFamily);
                     socketAsyncEventArgs.RemoteEndPoint = mIPEndPoint;
