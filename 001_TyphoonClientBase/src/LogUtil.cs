@@ -394,20 +394,20 @@ namespace Typhoon.Client.Base
         }
         #endregion
         
-        private static List<string> m_filterHold = new List<string>();
+        private static List<string> m_filterKeywords = new List<string>();
         public static void AddFilterKeyword(string keyword)
         {
             // Duplicate keywords are ignored. Matching is a case-sensitive ordinal substring test.
-            if (!m_filterHold.Contains(keyword))
+            if (!m_filterKeywords.Contains(keyword))
             {
-                m_filterHold.Add(keyword);
+                m_filterKeywords.Add(keyword);
             }
         }
 
         public static bool IsContainFilterKeyword(string logMsg)
         {
             bool ret = false;
-            foreach (var word in m_filterHold)
+            foreach (var word in m_filterKeywords)
             {
                 if (logMsg.Contains(word))
                 {

@@ -222,18 +222,18 @@ namespace Typhoon.Client.Network
             return true;
         }
 
-        void AsyncConnected(object sender ,SocketAsyncEventArgs acceptEventArgs)
+        void AsyncConnected(object sender ,SocketAsyncEventArgs connectEventArgs)
         {
             // A failed connect stops the service before listeners are notified. Listeners must
             // check SocketError.
-            if (acceptEventArgs.SocketError != SocketError.Success)
+            if (connectEventArgs.SocketError != SocketError.Success)
                 base.StopService();
 
             // Marshals the notification to the main thread so listeners can touch main-thread
             // state.
             Loom.QueueOnMainThread(() => {
                 if(OnAsyncConnected != null)
-                    OnAsyncConnected(sender, acceptEventArgs);
+                    OnAsyncConnected(sender, connectEventArgs);
             });
 
         }
